@@ -31,13 +31,13 @@ namespace CompressedDataIndexer
 
             StreamWriter outputStream;
             FileStream outputTiles;
-            // Both branches name the include file from the text before the first dot of the full
-            // path, so a dot in a directory name cuts the name there.
+            // Both branches name the include file from the file's name before its first dot, in
+            // the file's own folder.
             if(file.FullName.Contains(".psgcompr")) {
-                outputStream = new StreamWriter(file.FullName.Substring(0, file.FullName.IndexOf(".")) + ".indexes.inc");
+                outputStream = new StreamWriter(Path.Combine(file.DirectoryName, file.Name.Substring(0, file.Name.IndexOf("."))) + ".indexes.inc");
                 outputTiles = new FileStream(file.FullName.Replace(".psgcompr", ".m.psgcompr"), FileMode.Create, FileAccess.Write, FileShare.None);
             } else {
-                outputStream = new StreamWriter(file.FullName.Substring(0, file.FullName.IndexOf(".")) + ".indexes.inc");
+                outputStream = new StreamWriter(Path.Combine(file.DirectoryName, file.Name.Substring(0, file.Name.IndexOf("."))) + ".indexes.inc");
                 outputTiles = new FileStream(file.FullName + ".m", FileMode.Create, FileAccess.Write, FileShare.None);
             }
 

@@ -111,5 +111,18 @@ namespace CompressedDataIndexer.Tests
             }
             Assert.Empty(Directory.GetFileSystemEntries(folder));
         }
+
+        [Fact]
+        public void IncludeGoesBesideFileInDottedFolder()
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "my.dir"));
+            String path = Write(Path.Combine("my.dir", "tiles.psgcompr"), 0x01, 0x00, 0x00);
+
+            Run(path);
+
+            Assert.Equal(".ifndef __TILES_INDEXES_INC__\n.define __TILES_INDEXES_INC__\n\n.define tilesTiles.0 0\n\n.endif\n",
+                File.ReadAllText(Path.Combine(folder, "my.dir", "tiles.indexes.inc")));
+            Assert.False(File.Exists(Path.Combine(folder, "my.indexes.inc")));
+        }
     }
 }
