@@ -31,13 +31,13 @@ namespace CompressedDataIndexer
 
             StreamWriter outputStream;
             FileStream outputTiles;
-            // Both branches name the include file from the file's name before its first dot, in
-            // the file's own folder.
+            // Both branches name the include file from the file's name before its first dot, or
+            // all of it without a dot, in the file's own folder.
             if(file.FullName.Contains(".psgcompr")) {
-                outputStream = new StreamWriter(Path.Combine(file.DirectoryName, file.Name.Substring(0, file.Name.IndexOf("."))) + ".indexes.inc");
+                outputStream = new StreamWriter(Path.Combine(file.DirectoryName, file.Name.Split('.')[0]) + ".indexes.inc");
                 outputTiles = new FileStream(file.FullName.Replace(".psgcompr", ".m.psgcompr"), FileMode.Create, FileAccess.Write, FileShare.None);
             } else {
-                outputStream = new StreamWriter(Path.Combine(file.DirectoryName, file.Name.Substring(0, file.Name.IndexOf("."))) + ".indexes.inc");
+                outputStream = new StreamWriter(Path.Combine(file.DirectoryName, file.Name.Split('.')[0]) + ".indexes.inc");
                 outputTiles = new FileStream(file.FullName + ".m", FileMode.Create, FileAccess.Write, FileShare.None);
             }
 
@@ -60,14 +60,14 @@ namespace CompressedDataIndexer
             }
 
             // Open up the section within the header using a header guard setup to avoid it being included more than once
-            WriteLine(".ifndef __" + RemoveSpecialCharacters(file.Name.Substring(0, file.Name.IndexOf("."))).ToUpper() + "_INDEXES_INC__", outputStream);
-            WriteLine(".define __" + RemoveSpecialCharacters(file.Name.Substring(0, file.Name.IndexOf("."))).ToUpper() + "_INDEXES_INC__", outputStream);
+            WriteLine(".ifndef __" + RemoveSpecialCharacters(file.Name.Split('.')[0]).ToUpper() + "_INDEXES_INC__", outputStream);
+            WriteLine(".define __" + RemoveSpecialCharacters(file.Name.Split('.')[0]).ToUpper() + "_INDEXES_INC__", outputStream);
             WriteLine("", outputStream);
 
             Int32 tileCounter = 0;
             while(assetFile.Position<assetFile.Length) {
                 //Write the tile position as the index of this tile
-                WriteLine(".define " + RemoveSpecialCharacters(file.Name.Substring(0, file.Name.IndexOf("."))) + "Tiles." + tileCounter++ + " " + ((outputTiles.Position - 2)), outputStream);
+                WriteLine(".define " + RemoveSpecialCharacters(file.Name.Split('.')[0]) + "Tiles." + tileCounter++ + " " + ((outputTiles.Position - 2)), outputStream);
 
                 myByte = (Byte)assetFile.ReadByte();
                 // A literal 0x55 header would be read back as a mirror marker, so it is written as

@@ -113,7 +113,7 @@ namespace CompressedDataIndexer.Tests
         }
 
         [Fact]
-        public void IncludeGoesBesideFileInDottedFolder()
+        public void IncludeGoesBesideFileInDottedFolderOrWithoutDot()
         {
             Directory.CreateDirectory(Path.Combine(folder, "my.dir"));
             String path = Write(Path.Combine("my.dir", "tiles.psgcompr"), 0x01, 0x00, 0x00);
@@ -123,6 +123,13 @@ namespace CompressedDataIndexer.Tests
             Assert.Equal(".ifndef __TILES_INDEXES_INC__\n.define __TILES_INDEXES_INC__\n\n.define tilesTiles.0 0\n\n.endif\n",
                 File.ReadAllText(Path.Combine(folder, "my.dir", "tiles.indexes.inc")));
             Assert.False(File.Exists(Path.Combine(folder, "my.indexes.inc")));
+
+            path = Write(Path.Combine("my.dir", "sprites"), 0x01, 0x00, 0x55);
+
+            Run(path);
+
+            Assert.Equal(new Byte[] { 0x01, 0x00, 0x56, 0x00 }, File.ReadAllBytes(path));
+            Assert.Contains(".define spritesTiles.0 0\n", File.ReadAllText(Path.Combine(folder, "my.dir", "sprites.indexes.inc")));
         }
     }
 }
