@@ -83,16 +83,16 @@ namespace CompressedDataIndexer
                 // pair down; 00 and 01 carry no data, 11 carries eight raw bytes and 10 carries a
                 // config byte.
                 for(Int32 i=0; i<4; i++) {
-                    Byte bob = (Byte)((Byte)(myByte & 0b11000000)); //Isolate and copy the two most significant bits
+                    Byte code = (Byte)(myByte & 0b11000000); //Isolate and copy the two most significant bits
                     myByte <<= 2; //We are done with the two most significant bits so we shift over 
-                    switch(bob) {
+                    switch(code) {
                         case 0x0:
                             continue;
                         case 0x40:
                             continue;
                     }
 
-                    if(bob == 0xC0) {
+                    if(code == 0xC0) {
                         var patternBytes = new Byte[8];
                         assetFile.Read(patternBytes, 0, 8);
                         outputTiles.Write(patternBytes, 0, 8);
