@@ -67,7 +67,7 @@ namespace CompressedDataIndexer
             Int32 tileCounter = 0;
             while(assetFile.Position<assetFile.Length) {
                 //Write the tile position as the index of this tile
-                WriteLine(".define " + RemoveSpecialCharacters(file.Name.Split('.')[0]) + "Tiles." + tileCounter++ + " " + ((outputTiles.Position - 2)), outputStream);
+                WriteLine(".define " + RemoveSpecialCharacters(file.Name.Split('.')[0]) + "Tiles." + tileCounter++ + " " + (outputTiles.Position - 2), outputStream);
 
                 myByte = (Byte)assetFile.ReadByte();
                 // A literal 0x55 header would be read back as a mirror marker, so it is written as
