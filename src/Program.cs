@@ -154,9 +154,8 @@ namespace CompressedDataIndexer
             // Without mirroring the rewritten data replaces the source file; it is only moved
             // after outputTiles is closed so the file is no longer held open.
             if(!mirrorTile) {
-                String outputTilesFullName = file.FullName;
-                File.Delete(outputTilesFullName);
-                File.Move(outputTiles.Name, outputTilesFullName);
+                File.Delete(file.FullName);
+                File.Move(outputTiles.Name, file.FullName);
             }
 
             outputStream.Close();
